@@ -801,6 +801,11 @@ namespace ManagedCSharp
                 {
                     ReturnValue = 0;
                     SaveExportResultToDB(TransNo, exportresponse.code, exportresponse.message, ReturnValue);
+                    if (settings.OCPmail_Activated == "1")
+                    {
+                        SendMail(WO, jobno, UserID, UserName, ReelNo, SphereNo, TankNo, FluidName, FluidPartNo, Dvolume,
+                            RVolume, TodayDayNo, YYYY, YY, mm, DD, HH, MM, SS, exportresponse.code, exportresponse.message);
+                    }
                     
                     String message = "ForwardTransaction: Transactionnr[" + TransNo + "] WorkOrdernr[" + WO + "]";
                     if(UserID != "NA")
@@ -841,6 +846,11 @@ namespace ManagedCSharp
                 responseDescription = e.Message;
                 OCPLog.Main("ForwardTransaction Error: " + e.Message, "Error");
                 SaveExportResultToDB(TransNo, responseStatusCode, responseDescription, ReturnValue);
+                if (settings.OCPmail_Activated == "1")
+                {
+                    SendMail(WO, jobno, UserID, UserName, ReelNo, SphereNo, TankNo, FluidName, FluidPartNo, Dvolume,
+                        RVolume, TodayDayNo, YYYY, YY, mm, DD, HH, MM, SS, responseStatusCode, responseDescription);
+                }
                 return 0;
             }
 
