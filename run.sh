@@ -6,7 +6,7 @@ set -euo pipefail
 cd "$(dirname "$0")"
 need=()
 for p in mono-devel gcc unixodbc unixodbc-dev libsqliteodbc python3-aiosmtpd; do
-    dpkg-query -W -f="${Status}" "$p" 2>/dev/null | grep -q "ok installed" || need+=("$p")
+    dpkg-query -W -f='${Status}' "$p" 2>/dev/null | grep -q "ok installed" || need+=("$p")
 done
 if [ ${#need[@]} -gt 0 ]; then
     apt-get update -qq && DEBIAN_FRONTEND=noninteractive apt-get install -y -qq "${need[@]}" >/dev/null
