@@ -1,14 +1,15 @@
 using System;
 using System.Data;
+using System.Linq;
 using Xunit;
 
 namespace ManagedCSharp.Tests
 {
     public class ExportDbTests
     {
-        private static DataTable Rows(OilDbHandler db, string transNo)
+        private static DataRow[] Rows(OilDbHandler db, string transNo)
         {
-            return db.GetQueryResultToTable("select * from DmsExport where TransactionId='" + transNo + "'");
+            return db.GetQueryResultToTable("select * from DmsExport").Rows.Cast<DataRow>().Where(r => r["TransactionId"].ToString() == transNo).ToArray();
         }
 
         [Fact]
@@ -23,10 +24,10 @@ namespace ManagedCSharp.Tests
 
             Assert.Equal(1, Host.Forward(Host.Settings(), transNo, "10001"));
 
-            DataTable table = Rows(db, transNo);
+            DataRow[] rows = Rows(db, transNo);
             Assert.Equal(1, db.RowsFound);
-            Assert.Equal("OK", table.Rows[0]["ResultStatus"].ToString());
-            Assert.Equal("1", table.Rows[0]["Success"].ToString());
+            Assert.Equal("OK", rows.Single()["ResultStatus"].ToString());
+            Assert.Equal("1", rows.Single()["Success"].ToString());
             db.OpenConnection();
             Assert.Equal("1", db.GetValueFromReader("select count(*) from DmsExport"));
         }
@@ -40,14 +41,13 @@ namespace ManagedCSharp.Tests
             db.SetConString();
 
             Assert.Equal(0, Host.Forward(file, transNo, "4711"));
-            Assert.Equal("0", Rows(db, transNo).Rows[0]["Success"].ToString());
+            Assert.Equal("0", Rows(db, transNo).Single()["Success"].ToString());
             Assert.Equal(1, Host.Forward(file, transNo, "10001"));
             Assert.Equal(0, Host.Forward(file, transNo, "4711"));
 
-            DataTable table = Rows(db, transNo);
-            Assert.Equal(1, db.RowsFound);
-            Assert.Equal("1", table.Rows[0]["Success"].ToString());
-            Assert.Equal("OK", table.Rows[0]["ResultStatus"].ToString());
+            DataRow row = Rows(db, transNo).Single();
+            Assert.Equal("1", row["Success"].ToString());
+            Assert.Equal("OK", row["ResultStatus"].ToString());
         }
 
         [Fact]
