@@ -75,11 +75,13 @@ namespace ManagedCSharp
         }
         public string GetValueFromReader(string sql)
         {
-            OdbcCommand command = new OdbcCommand(sql, con);
-            OdbcDataReader reader = command.ExecuteReader();
-            while (reader.Read())
+            using (OdbcCommand command = new OdbcCommand(sql, con))
+            using (OdbcDataReader reader = command.ExecuteReader())
             {
-                return reader[0].ToString();
+                while (reader.Read())
+                {
+                    return reader[0].ToString();
+                }
             }
             return "N/A";
         }
@@ -91,11 +93,13 @@ namespace ManagedCSharp
         }
         private string GetValueFromReader(string sql, params string[] values)
         {
-            OdbcCommand command = CreateCommand(sql, values);
-            OdbcDataReader reader = command.ExecuteReader();
-            while (reader.Read())
+            using (OdbcCommand command = CreateCommand(sql, values))
+            using (OdbcDataReader reader = command.ExecuteReader())
             {
-                return reader[0].ToString();
+                while (reader.Read())
+                {
+                    return reader[0].ToString();
+                }
             }
             return "N/A";
         }
