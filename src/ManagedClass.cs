@@ -255,7 +255,7 @@ namespace ManagedCSharp
             StringBuilder stringBuilder = new StringBuilder();
             OCPLog.Main("GetAccessToken: Test1", "Debug");
             ServicePointManager.Expect100Continue = true;
-            ServicePointManager.SecurityProtocol = SecurityProtocolType.Ssl3 | SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
+            ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
             HttpWebRequest httpReq = (HttpWebRequest) WebRequest.Create(settings.TokenUrl);
             OCPLog.Main("GetAccessToken: Test2", "Debug");
 
@@ -369,7 +369,7 @@ namespace ManagedCSharp
                     }
                     
                     ServicePointManager.Expect100Continue = true;
-                    ServicePointManager.SecurityProtocol = SecurityProtocolType.Ssl3 | SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
+                    ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
                     OCPLog.Main(string.Format("IsJobValid: Url: {0}", endpoint), "Debug");
                     OCPLog.Main(string.Format("IsJobValid: ContentType: {0}", settings.IsJobValid_ContentType), "Debug");
                     string headers = "IsJobValid: Headers: \n";
@@ -392,7 +392,7 @@ namespace ManagedCSharp
                             {
                                 httpClient.DefaultRequestHeaders.UserAgent.ParseAdd((headerValue));
                             }
-                            if (headerName == "Authorization") 
+                            else if (headerName == "Authorization") 
                             {
                                 if (AccessToken != "")
                                 {
@@ -405,7 +405,7 @@ namespace ManagedCSharp
                                 }
                             }                                
                             else
-                                httpClient.DefaultRequestHeaders.Add(headerVariabel[0], headerVariabel[1]);
+                                httpClient.DefaultRequestHeaders.Add(headerName, headerValue);
                             headers += headerName + "," + headerValue + " \n";
                         }
                     }
@@ -536,13 +536,14 @@ namespace ManagedCSharp
                     {
                         result.success = false;
                         result.message = string.Format("ForwardTransaction: Exception:\n Could not find service_order_id for WO [{0}]\n", WO);
+                        return result;
                     }
 
                     endpoint = endpoint.Replace("%@01", WO);
                     endpoint = endpoint.Replace("%@serviceOrderId", check.ServiceOrderId);
 
                     ServicePointManager.Expect100Continue = true;
-                    ServicePointManager.SecurityProtocol = SecurityProtocolType.Ssl3 | SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
+                    ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
                     OCPLog.Main(string.Format("ForwardTransaction: Url: {0}", endpoint), "Debug");
                     OCPLog.Main(string.Format("ForwardTransaction: ContentType: {0}", settings.IsJobValid_ContentType), "Debug");
                     string headers = "ForwardTransaction: Headers: \n";
@@ -564,7 +565,7 @@ namespace ManagedCSharp
                             {
                                 httpClient.DefaultRequestHeaders.UserAgent.ParseAdd((headerValue));
                             }
-                            if (headerName == "Authorization")
+                            else if (headerName == "Authorization")
                             {
                                 if (AccessToken != "")
                                 {
@@ -577,7 +578,7 @@ namespace ManagedCSharp
                                 }
                             }
                             else
-                                httpClient.DefaultRequestHeaders.Add(headerVariabel[0], headerVariabel[1]);
+                                httpClient.DefaultRequestHeaders.Add(headerName, headerValue);
                             headers += headerName + "," + headerValue + " \n";
                         }
                     }
@@ -800,7 +801,7 @@ namespace ManagedCSharp
                 if (!exportresponse.success)
                 {
                     ReturnValue = 0;
-                    SaveExportResultToDB(TransNo, exportresponse.code, exportresponse.message, ReturnValue);
+                    SaveExportResultToDB(TransNo, exportresponse.code ?? "", exportresponse.message, ReturnValue);
                     if (settings.OCPmail_Activated == "1")
                     {
                         SendMail(WO, jobno, UserID, UserName, ReelNo, SphereNo, TankNo, FluidName, FluidPartNo, Dvolume,
@@ -1010,7 +1011,11 @@ namespace ManagedCSharp
                      DD, HH, MM, SS, ResponseStatusCode, ResponseDescription);
                 mailMessage.Body = body;
                 OCPLog.Main("SendEmail: Body: " + mailMessage.Body, "Debug");
-                smtpClient.Send(mailMessage);
+                using (smtpClient)
+                using (mailMessage)
+                {
+                    smtpClient.Send(mailMessage);
+                }
                 OCPLog.Main("SendEmail: Warning mail was sucessfully sent to "+ settings.OCPmail_ToAddress, "Info");
             }
             catch (Exception e)

@@ -1,6 +1,8 @@
 using System;
 using System.Globalization;
+using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -39,6 +41,17 @@ namespace ManagedCSharp.Tests
             Assert.Equal("CAS", (string)body["part_prefix"]);
             Assert.Equal("15W40", (string)body["part_no"]);
             Assert.Equal("352", (string)body["day_of_year"]);
+        }
+
+        [Fact]
+        public void ConfiguredHeadersAreSentOnceWithTheAccessTokenFilledIn()
+        {
+            string headers = "Authorization: Bearer %@AT\nX-Access-Token: %@AT\nUser-Agent: OCP/1.0";
+            string file = Host.Settings("IsJobValid_Headers", headers, "ForwardTransaction_Headers", headers);
+            Assert.Equal(1, Host.Forward(file, Guid.NewGuid().ToString("N"), "10001"));
+
+            string log = File.ReadAllText(file + ".log");
+            Assert.Equal(2, Regex.Matches(log, "\nX-Access-Token: [0-9a-f]{32}\nUser-Agent: OCP/1.0\n").Count);
         }
 
         [Fact]

@@ -42,6 +42,7 @@ namespace ManagedCSharp.Tests
 
             Assert.Equal(0, Host.Forward(file, transNo, "4711"));
             Assert.Equal("0", Rows(db, transNo).Single()["Success"].ToString());
+            Assert.Contains("Could not find service_order_id for WO [WB4711]", Rows(db, transNo).Single()["ResultMessage"].ToString());
             Assert.Equal(1, Host.Forward(file, transNo, "10001"));
             Assert.Equal(0, Host.Forward(file, transNo, "4711"));
 

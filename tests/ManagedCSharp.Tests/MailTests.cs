@@ -27,7 +27,7 @@ namespace ManagedCSharp.Tests
             Assert.Contains("Subject: Transaction for work order 4712 failed", parts[0]);
             string body = Encoding.UTF8.GetString(Convert.FromBase64String(parts[1].Replace("------------ END MESSAGE ------------", "")));
             Assert.Equal("Work order 4712, job 2, user Kari Nordmann (1044): 4.26 of Engine oil (OIL-5W30) from reel R3 on 2026-12-18 10:30:05"
-                + " was not accepted by the DMS: [SERVICE_ORDER_NOT_FOUND] Service order  is not known", body);
+                + " was not accepted by the DMS: [] ForwardTransaction: Exception:\n Could not find service_order_id for WO [WB4712]\n", body.Replace("\r\n", "\n"));
         }
     }
 }
