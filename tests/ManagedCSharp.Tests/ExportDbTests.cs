@@ -41,8 +41,9 @@ namespace ManagedCSharp.Tests
             db.SetConString();
 
             Assert.Equal(0, Host.Forward(file, transNo, "4711"));
-            Assert.Equal("0", Rows(db, transNo).Single()["Success"].ToString());
-            Assert.Contains("Could not find service_order_id for WO [WB4711]", Rows(db, transNo).Single()["ResultMessage"].ToString());
+            DataRow failed = Rows(db, transNo).Single();
+            Assert.Equal("0", failed["Success"].ToString());
+            Assert.Contains("Could not find service_order_id for WO [WB4711]", failed["ResultMessage"].ToString());
             Assert.Equal(1, Host.Forward(file, transNo, "10001"));
             Assert.Equal(0, Host.Forward(file, transNo, "4711"));
 
