@@ -1,10 +1,6 @@
 using System;
 using System.Data;
 using System.Data.Odbc;
-using System.Data.SqlClient;
-using System.Linq;
-using System.Security.Cryptography;
-using System.Linq.Expressions;
 
 namespace ManagedCSharp
 {
@@ -17,11 +13,7 @@ namespace ManagedCSharp
 
         public void SetConString()
         {
-            string constr;
-
-            constr = @"DSN=OrilinkWinDB;Uid=;Pwd=";
-
-            ConnectionString = constr;
+            ConnectionString = @"DSN=OrilinkWinDB;Uid=;Pwd=";
         }
         public void OpenConnection()
         {
@@ -127,11 +119,11 @@ namespace ManagedCSharp
                 if (!TableExists(con, tableName))
                 {
                     CreateTable(con, tableName);
-                    funcResultMsg = string.Format("OK! Table " + tableName + " created.");
+                    funcResultMsg = "OK! Table " + tableName + " created.";
                 }
                 else
                 {
-                    funcResultMsg = string.Format("OK! Table " + tableName + " already exists.");
+                    funcResultMsg = "OK! Table " + tableName + " already exists.";
                 }
 
                 string sql1, sql2;
@@ -177,9 +169,8 @@ namespace ManagedCSharp
                 new OdbcCommand(sql, connection).ExecuteNonQuery();
                 blnResult = true;
             }
-            catch (OdbcException ex)
+            catch (OdbcException)
             {
-                string message = ex.Message;
             }
             return blnResult;
         }
@@ -203,9 +194,7 @@ namespace ManagedCSharp
         }
         static string CleanString(string input)
         {
-            string cleaned = System.Text.RegularExpressions.Regex.Replace(input, @"[\x00-\x1F\x7F]", "");
-
-            return cleaned;
+            return System.Text.RegularExpressions.Regex.Replace(input, @"[\x00-\x1F\x7F]", "");
         }
     }
 

@@ -1,8 +1,4 @@
-using System.Net.Http;
 using Newtonsoft.Json;
-using Newtonsoft.Json.Linq;
-using System.Runtime.Remoting.Metadata.W3cXsd2001;
-using System.Net.Http.Headers;
 
 namespace ManagedCSharp
 {
