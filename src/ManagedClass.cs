@@ -48,23 +48,23 @@ namespace ManagedCSharp
 
                 if (dtsettings.Rows.Count > 0)
                 {
-                    DataRow drCLP;
+                    DataRow drCustom;
                     String ps;
-                    String pspassesh;
+                    String paramValue;
                     foreach (DataRow drparams in dtsettings.Rows)
                     {
                         ps = drparams["ParameterName"].ToString();
                         if (ps.StartsWith("Custom_"))
                         {
-                            drCLP = dtCUSTOMPARAM.NewRow();
-                            drCLP["ParamName"] = "%@" + ps.Replace("Custom_", "");
-                            pspassesh = drparams["ParameterValue"].ToString();
+                            drCustom = dtCUSTOMPARAM.NewRow();
+                            drCustom["ParamName"] = "%@" + ps.Replace("Custom_", "");
+                            paramValue = drparams["ParameterValue"].ToString();
                             if (drparams["ParameterType"].ToString() == "Password")
                             {
-                                pspassesh = FromAscciReverse(pspassesh);
+                                paramValue = FromAscciReverse(paramValue);
                             }
-                            drCLP["Value"] = pspassesh;
-                            dtCUSTOMPARAM.Rows.Add(drCLP);
+                            drCustom["Value"] = paramValue;
+                            dtCUSTOMPARAM.Rows.Add(drCustom);
                         }
                     }
                     foreach (DataRow dr in dtCUSTOMPARAM.Rows)
@@ -345,7 +345,7 @@ namespace ManagedCSharp
             string responseStatusCode = "";
             string responseDescription = "";
             String serviceOrderId = "";
-            bool pusbjok = false;
+            bool isOk = false;
             checkResponse checkresponse = new checkResponse();
             try
             {
@@ -423,9 +423,9 @@ namespace ManagedCSharp
                     string allheaders = string.Join(Environment.NewLine, httpClient.DefaultRequestHeaders.Select(h => h.Key + ": " + (h.Key == "Authorization" ? "***" : string.Join(", ", h.Value))));
                     OCPLog.Main(string.Format("IsJobValid: Headers:\n {0}", allheaders),"Debug");
 
-                    var HttpContent = new StringContent(dataJson, Encoding.UTF8, "application/json");
-                    HttpContent.Headers.ContentType = new System.Net.Http.Headers.MediaTypeHeaderValue("application/json");
-                    using (var response = httpClient.PostAsync(endpoint, HttpContent).GetAwaiter().GetResult())
+                    var content = new StringContent(dataJson, Encoding.UTF8, "application/json");
+                    content.Headers.ContentType = new System.Net.Http.Headers.MediaTypeHeaderValue("application/json");
+                    using (var response = httpClient.PostAsync(endpoint, content).GetAwaiter().GetResult())
                     {
                         result = response.Content.ReadAsStringAsync().GetAwaiter().GetResult();
                         int statuscode = (int)response.StatusCode;
@@ -442,8 +442,8 @@ namespace ManagedCSharp
                             var o = JObject.Parse(result);
                             if (o != null)
                             {
-                                pusbjok = ((bool?)o["ok"]).GetValueOrDefault();
-                                if (pusbjok)
+                                isOk = ((bool?)o["ok"]).GetValueOrDefault();
+                                if (isOk)
                                 {
                                     serviceOrderId = (string)o["service_order_id"] ?? "0";
                                     responseStatusCode = "ok=true";
@@ -461,11 +461,11 @@ namespace ManagedCSharp
 
                             }
                         }
-                        catch (Exception wex)
+                        catch (Exception ex)
                         {
-                            OCPLog.Main(string.Format("IsJobValid: exception [{0}]", wex.Message), "Error");
+                            OCPLog.Main(string.Format("IsJobValid: exception [{0}]", ex.Message), "Error");
                             checkresponse.valid = false;
-                            checkresponse.errorMessage = wex.Message;
+                            checkresponse.errorMessage = ex.Message;
                         }
                     }
                 }
@@ -475,7 +475,7 @@ namespace ManagedCSharp
                     checkresponse.valid = false;
                     checkresponse.errorMessage = wex.Message;
                 }
-                if (pusbjok)
+                if (isOk)
                 {
                     string message = "IsJobValid: WorkOrdernr[" + WO + "]";
                     message = message + " is Valid. Returned status=[" + responseStatusCode + "]";
@@ -585,32 +585,32 @@ namespace ManagedCSharp
 
                     //Add body
                     var dataJson = json;
-                    String resultold = "";
+                    String responseBody = "";
                     //Make Api post
                     string allheaders = string.Join(Environment.NewLine, httpClient.DefaultRequestHeaders.Select(h => h.Key + ": " + (h.Key == "Authorization" ? "***" : string.Join(", ", h.Value))));
                     OCPLog.Main(string.Format("ForwardTransaction: Headers:\n {0}", allheaders), "Debug");
 
-                    var HttpContent = new StringContent(dataJson, Encoding.UTF8, "application/json");
-                    HttpContent.Headers.ContentType = new System.Net.Http.Headers.MediaTypeHeaderValue("application/json");
-                    using (var response = httpClient.PostAsync(endpoint, HttpContent).GetAwaiter().GetResult())
+                    var content = new StringContent(dataJson, Encoding.UTF8, "application/json");
+                    content.Headers.ContentType = new System.Net.Http.Headers.MediaTypeHeaderValue("application/json");
+                    using (var response = httpClient.PostAsync(endpoint, content).GetAwaiter().GetResult())
                     {
-                        resultold = response.Content.ReadAsStringAsync().GetAwaiter().GetResult();
+                        responseBody = response.Content.ReadAsStringAsync().GetAwaiter().GetResult();
                         int statuscode = (int)response.StatusCode;
-                        if (resultold.Length > 100)
+                        if (responseBody.Length > 100)
                         {
                             OCPLog.Main(string.Format("ForwardTransaction: Response from API:\n Code:{0}", statuscode), "Debug");
                         }
                         else
                         {
-                            OCPLog.Main(string.Format("ForwardTransaction: Response from API:\n Code:{0}\n{1}\n", statuscode, resultold), "Debug");
+                            OCPLog.Main(string.Format("ForwardTransaction: Response from API:\n Code:{0}\n{1}\n", statuscode, responseBody), "Debug");
                         }
                         try
                         {
-                            var o3 = JObject.Parse(resultold);
-                            if (o3 != null)
+                            var o = JObject.Parse(responseBody);
+                            if (o != null)
                             {
-                                bool pusbjok = ((bool?)o3["ok"]).GetValueOrDefault();
-                                if (pusbjok)
+                                bool isOk = ((bool?)o["ok"]).GetValueOrDefault();
+                                if (isOk)
                                 {
                                     responseStatusCode = "ok=true";
                                     result.success = true;
@@ -618,7 +618,7 @@ namespace ManagedCSharp
                                 }
                                 else
                                 {
-                                    JObject error = (JObject)o3["error"];
+                                    JObject error = (JObject)o["error"];
                                     responseStatusCode = (string)error["code"] ?? "";
                                     responseDescription = (string)error["message"] ?? "";
                                     result.success = false;
@@ -628,10 +628,10 @@ namespace ManagedCSharp
 
                             }
                         }
-                        catch (Exception wex)
+                        catch (Exception ex)
                         {
                             result.success = false;
-                            result.message = string.Format("ForwardTransaction: exception [{0}]", wex.Message);
+                            result.message = string.Format("ForwardTransaction: exception [{0}]", ex.Message);
                         }
                     }
                 }
@@ -650,7 +650,7 @@ namespace ManagedCSharp
         }
         public static int IsJobValid(string SettingsXmlFileName, string WO, string jobno)
         {
-            int pusbjok = 0;
+            int returnValue = 0;
             try
             {
                 //Read settings from xml file
@@ -661,7 +661,7 @@ namespace ManagedCSharp
                 checkResponse check = callAPI_check(WO);
                 if (check.valid)
                 {
-                    pusbjok = 1;
+                    returnValue = 1;
                 }
                 
             }
@@ -669,7 +669,7 @@ namespace ManagedCSharp
             {
                 OCPLog.Main("IsJobValid Error: " + e.Message, "Error");
             }
-            return pusbjok;
+            return returnValue;
         }
 
         public static int ForwardTransaction(string SettingsXmlFileName, string TransNo, string WO, string jobno, string UserID, string UserName,
@@ -729,13 +729,13 @@ namespace ManagedCSharp
                     }
                     if (bodyJson.Contains("%@8d"))
                     {
-                        string description = bodyJson.Substring(bodyJson.IndexOf("%@8d"), 5);
-                        if (!IsNumeric(description.Substring(4, 1)))
+                        string placeholder = bodyJson.Substring(bodyJson.IndexOf("%@8d"), 5);
+                        if (!IsNumeric(placeholder.Substring(4, 1)))
                         {
-                            throw new Exception("Volume parameter have wrong format [" + description + "] character after %@8d must be numeric, it shows number of decimals to use.");
+                            throw new Exception("Volume parameter have wrong format [" + placeholder + "] character after %@8d must be numeric, it shows number of decimals to use.");
                         }
-                        int numberofDec = Convert.ToInt32(description.Substring(4, 1));
-                        bodyJson = bodyJson.Replace(description, GetDecimalString(RVolume, numberofDec, 0));
+                        int numberofDec = Convert.ToInt32(placeholder.Substring(4, 1));
+                        bodyJson = bodyJson.Replace(placeholder, GetDecimalString(RVolume, numberofDec, 0));
                     }
                 }
                 if (checkIfDeimalCultureConvert(Dvolume))
@@ -755,13 +755,13 @@ namespace ManagedCSharp
                     }
                     if (bodyJson.Contains("%@9d"))
                     {
-                        string description = bodyJson.Substring(bodyJson.IndexOf("%@9d"),5);
-                        if (!IsNumeric(description.Substring(4, 1)))
+                        string placeholder = bodyJson.Substring(bodyJson.IndexOf("%@9d"),5);
+                        if (!IsNumeric(placeholder.Substring(4, 1)))
                         {
-                            throw new Exception("Volume parameter have wrong format [" + description + "] character after %@9d must be numeric, it shows number of decimals to use.");
+                            throw new Exception("Volume parameter have wrong format [" + placeholder + "] character after %@9d must be numeric, it shows number of decimals to use.");
                         }
-                        int numberofDec = Convert.ToInt32(description.Substring(4, 1));
-                        bodyJson = bodyJson.Replace(description, GetDecimalString(Dvolume, numberofDec, 0));
+                        int numberofDec = Convert.ToInt32(placeholder.Substring(4, 1));
+                        bodyJson = bodyJson.Replace(placeholder, GetDecimalString(Dvolume, numberofDec, 0));
                     }
                 }
 
