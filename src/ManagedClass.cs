@@ -11,7 +11,6 @@ using System.Net.Mime;
 using System.Net.Mail;
 using System.IO;
 using System.Globalization;
-using System.Threading;
 
 namespace ManagedCSharp
 {
@@ -27,24 +26,10 @@ namespace ManagedCSharp
             {
                 dsXML = new DataSet("OCP");
                 dsXML.ReadXml(SettingsXmlFileName);
-                dtsettings = new DataTable("Parameter");
                 dtsettings = dsXML.Tables[0];
-                DataTable dtCLPParams = new DataTable();
-                dtCLPParams.Columns.Add("ParamName");
-                dtCLPParams.Columns.Add("SqlDbType");
-                dtCLPParams.Columns.Add("Direction");
-                dtCLPParams.Columns.Add("SqlDbSize");
-                dtCLPParams.Columns.Add("ValueVariable");
-                DataTable dtPARAMS = new DataTable();
-                dtPARAMS.Columns.Add("ParamName");
-                dtPARAMS.Columns.Add("SqlDbType");
-                dtPARAMS.Columns.Add("Direction");
-                dtPARAMS.Columns.Add("SqlDbSize");
-                dtPARAMS.Columns.Add("ValueVariable");
                 DataTable dtCUSTOMPARAM = new DataTable();
                 dtCUSTOMPARAM.Columns.Add("ParamName");
                 dtCUSTOMPARAM.Columns.Add("Value");
-                dtCLPParams.NewRow();
 
                 if (dtsettings.Rows.Count > 0)
                 {
@@ -372,7 +357,6 @@ namespace ManagedCSharp
                     ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
                     OCPLog.Main(string.Format("IsJobValid: Url: {0}", endpoint), "Debug");
                     OCPLog.Main(string.Format("IsJobValid: ContentType: {0}", settings.IsJobValid_ContentType), "Debug");
-                    string headers = "IsJobValid: Headers: \n";
                     //Add Headers
                     httpClient.DefaultRequestHeaders.Clear();
                     String[] HeadersArray = settings.IsJobValid_Headers.Split(new[] { "\r\n", "\r", "\n" }, StringSplitOptions.None);
@@ -390,7 +374,7 @@ namespace ManagedCSharp
 
                             if (headerName == "User-Agent")
                             {
-                                httpClient.DefaultRequestHeaders.UserAgent.ParseAdd((headerValue));
+                                httpClient.DefaultRequestHeaders.UserAgent.ParseAdd(headerValue);
                             }
                             else if (headerName == "Authorization") 
                             {
@@ -406,7 +390,6 @@ namespace ManagedCSharp
                             }                                
                             else
                                 httpClient.DefaultRequestHeaders.Add(headerName, headerValue);
-                            headers += headerName + "," + headerValue + " \n";
                         }
                     }
 
@@ -546,7 +529,6 @@ namespace ManagedCSharp
                     ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
                     OCPLog.Main(string.Format("ForwardTransaction: Url: {0}", endpoint), "Debug");
                     OCPLog.Main(string.Format("ForwardTransaction: ContentType: {0}", settings.IsJobValid_ContentType), "Debug");
-                    string headers = "ForwardTransaction: Headers: \n";
                     //Add Headers
                     httpClient.DefaultRequestHeaders.Clear();
                     String[] HeadersArray = settings.ForwardTransaction_Headers.Split(new[] { "\r\n", "\r", "\n" }, StringSplitOptions.None);
@@ -563,7 +545,7 @@ namespace ManagedCSharp
                             }
                             if (headerName == "User-Agent")
                             {
-                                httpClient.DefaultRequestHeaders.UserAgent.ParseAdd((headerValue));
+                                httpClient.DefaultRequestHeaders.UserAgent.ParseAdd(headerValue);
                             }
                             else if (headerName == "Authorization")
                             {
@@ -579,18 +561,16 @@ namespace ManagedCSharp
                             }
                             else
                                 httpClient.DefaultRequestHeaders.Add(headerName, headerValue);
-                            headers += headerName + "," + headerValue + " \n";
                         }
                     }
 
                     //Add body
-                    var dataJson = json;
                     String responseBody = "";
                     //Make Api post
                     string allheaders = string.Join(Environment.NewLine, httpClient.DefaultRequestHeaders.Select(h => h.Key + ": " + (h.Key == "Authorization" ? "***" : string.Join(", ", h.Value))));
                     OCPLog.Main(string.Format("ForwardTransaction: Headers:\n {0}", allheaders), "Debug");
 
-                    var content = new StringContent(dataJson, Encoding.UTF8, "application/json");
+                    var content = new StringContent(json, Encoding.UTF8, "application/json");
                     content.Headers.ContentType = new System.Net.Http.Headers.MediaTypeHeaderValue("application/json");
                     using (var response = httpClient.PostAsync(endpoint, content).GetAwaiter().GetResult())
                     {
