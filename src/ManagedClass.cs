@@ -237,7 +237,6 @@ namespace ManagedCSharp
             OCPLog.Main("GetAccessToken: Url: " + settings.TokenUrl, "Debug");
             OCPLog.Main("GetAccessToken: Query: [hidden]", "Debug");
 
-            StringBuilder stringBuilder = new StringBuilder();
             OCPLog.Main("GetAccessToken: Test1", "Debug");
             ServicePointManager.Expect100Continue = true;
             ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
@@ -564,7 +563,6 @@ namespace ManagedCSharp
                         }
                     }
 
-                    //Add body
                     String responseBody = "";
                     //Make Api post
                     string allheaders = string.Join(Environment.NewLine, httpClient.DefaultRequestHeaders.Select(h => h.Key + ": " + (h.Key == "Authorization" ? "***" : string.Join(", ", h.Value))));
